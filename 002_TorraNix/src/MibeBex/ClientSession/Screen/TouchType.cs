@@ -1,0 +1,14 @@
+using TorraNix.MibeBex.ClientSession.Audio;
+
+namespace TorraNix.MibeBex.ClientSession.Screen
+{
+    /// <summary>
+    /// Kind of touch event: press, release, or movement while touching.
+    /// </summary>
+    public enum TouchType
+    {
+        down,
+        up,
+        move
+    }
+}

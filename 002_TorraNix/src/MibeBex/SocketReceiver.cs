@@ -1,0 +1,10 @@
+namespace TorraNix.MibeBex
+{
+    /// <summary>
+    /// Receives each incoming socket message as one string.
+    /// </summary>
+    public interface SocketReceiver
+    {
+        void onReceive(string message);
+    }
+}

@@ -1,0 +1,14 @@
+using TorraNix.MibeBex.ClientSession.Audio;
+
+namespace TorraNix.Music.Player
+{
+    /// <summary>
+    /// Loop mode: none, repeat the whole playlist, or repeat one song.
+    /// </summary>
+    internal enum LoopStates
+    {
+        normal,
+        repeatPlaylist,
+        repeatSong
+    }
+}

@@ -143,14 +143,14 @@ namespace UpdateTest {
         private void ExtractRelease(bool offline) {
             if(offline == false) {
                 System.Diagnostics.Trace.WriteLine("ZALTATRA: Extracting zip from downloaded zip");
-                ZipFile.ExtractToDirectory(GetZipVersion(), ".");
+                ZipFile.ExtractToDirectory(GetZipVersion(), ".", true);
             }else {
                 System.Diagnostics.Trace.WriteLine("ZALTATRA: Extracting Zip From Updater");
                 string path = System.IO.Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName);
                 string zipfile = System.IO.Path.Combine(System.IO.Path.Combine(path, "Resources"), GetZipVersion());
                 byte[] bytes = GetBuiltInZip();
                 File.WriteAllBytes(GetZipVersion(), bytes);
-                ZipFile.ExtractToDirectory(GetZipVersion(), ".");
+                ZipFile.ExtractToDirectory(GetZipVersion(), ".", true);
             }
         }
         private string GetZipVersion() {

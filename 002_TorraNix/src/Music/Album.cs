@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using TorraNix.Music.Playlists;
-using TorraNix.Sort;
 using File = TagLib.File;
 using Image = System.Windows.Controls.Image;
 

@@ -147,6 +147,8 @@ public class ComputerMusicManager
                 pl.artists.Add(value.First().key, playlist.artists[value.First().key]);
             }
         }
+        // Save writes songsUnsorted, so the merged songs go there too.
+        pl.songsUnsorted.AddRange(pl.GetSongsOrdered());
         
         return pl;
     }

@@ -39,6 +39,7 @@ namespace TorraNix.Music
         public void Start()
         {
             conversionThread = new Thread(Run);
+            conversionThread.IsBackground = true;
             conversionThread.Start();
         }
 

@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using TagLib;
 using TorraNix.Music.Playlists;
-using TorraNix.ViewModels;
 using File = System.IO.File;
 using Image = System.Drawing.Image;
 using Tag = TagLib.Tag;

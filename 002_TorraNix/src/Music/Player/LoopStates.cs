@@ -1,5 +1,3 @@
-using TorraNix.MibeBex.ClientSession.Audio;
-
 namespace TorraNix.Music.Player
 {
     /// <summary>

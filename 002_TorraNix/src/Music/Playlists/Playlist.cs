@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Windows;
-using TorraNix.RelicsAndAntiquities;
 using System.Linq;
 using System.Windows.Controls;
 using System.Linq.Expressions;

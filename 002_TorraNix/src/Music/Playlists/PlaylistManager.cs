@@ -1,4 +1,3 @@
-using manageMusic;
 using Microsoft.WindowsAPICodePack.Dialogs;
 using System;
 using System.Collections.Generic;
@@ -7,7 +6,6 @@ using System.IO;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
-using TorraNix.Music.MusicFolder;
 
 namespace TorraNix.Music.Playlists
 {

@@ -1,5 +1,3 @@
-using TorraNix.MibeBex.ClientSession.Audio;
-
 namespace TorraNix.MibeBex.ClientSession.Screen
 {
     /// <summary>

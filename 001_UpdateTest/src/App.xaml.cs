@@ -1,0 +1,6 @@
+using System.Windows;
+
+namespace UpdateTest {
+    public partial class App : Application {
+    }
+}

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace TorraNix
+{
+    public partial class App : Application
+    {
+    }
+}

@@ -16,7 +16,7 @@ namespace TorraNix
             this.total = total;
             current = start;
             Title = title;
-            Text.Text = text;
+            Message.Text = text;
             Bar.Maximum = total;
             ShowProgress();
         }
@@ -27,7 +27,7 @@ namespace TorraNix
         public void UpdateCurrentProgress()
         {
             current++;
-            Text.Text = "";
+            Message.Text = "";
             ShowProgress();
         }
 

@@ -19,7 +19,7 @@ namespace TorraNix
 
         public void setLabel(string text)
         {
-            Label.Text = text;
+            Message.Text = text;
         }
 
         public void updateProgress(int percent)

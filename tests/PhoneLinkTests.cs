@@ -108,6 +108,22 @@ namespace Tests
         }
 
         [Fact]
+        public void LargeFolderListsWhole()
+        {
+            Directory.CreateDirectory(Path.Combine(storage, "Big"));
+            for (int i = 0; i < 1500; i++)
+            {
+                File.WriteAllText(Path.Combine(storage, "Big", "a rather long song file name number " + i + ".mp3"), "x");
+            }
+            WaitUntil(() => client.batteryReceiver.level == 80);
+
+            List<PhoneFile> files = List("/Big/");
+
+            Assert.Equal(1500, files.Count);
+            Assert.All(files, f => Assert.Equal(1, f.length));
+        }
+
+        [Fact]
         public void UploadLandsWithTheSameBytes()
         {
             WaitUntil(() => client.batteryReceiver.level == 80);

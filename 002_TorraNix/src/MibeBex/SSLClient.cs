@@ -175,6 +175,8 @@ namespace TorraNix.MibeBex
                 return false;
             }
             Console.WriteLine("Connected to Delphin @ " + token.ToString());
+            messageData.Clear();
+            decoder.Reset();
             Connected();
             return true;
         }
@@ -214,21 +216,26 @@ namespace TorraNix.MibeBex
             }
         }
 
+        // A read can end inside a line (or a character); the rest waits here for the next read.
+        StringBuilder messageData = new StringBuilder();
+        Decoder decoder = Encoding.UTF8.GetDecoder();
+
         string ReadMessage()
         {
             byte[] buffer = new byte[8192];
-            StringBuilder messageData = new StringBuilder();
             int bytes = -1;
             do
             {
                 bytes = sslStream.Read(buffer, 0, buffer.Length);
 
-                Decoder decoder = Encoding.UTF8.GetDecoder();
                 char[] chars = new char[decoder.GetCharCount(buffer, 0, bytes)];
                 decoder.GetChars(buffer, 0, bytes, chars, 0);
                 messageData.Append(chars);
             } while (messageData.ToString().IndexOf("\n") == -1 && bytes != 0);
-            return messageData.ToString().TrimEnd('\n');
+            string lines = messageData.ToString();
+            int end = lines.LastIndexOf('\n') + 1;
+            messageData.Remove(0, end);
+            return lines.Substring(0, end).TrimEnd('\n');
         }
     }
 }

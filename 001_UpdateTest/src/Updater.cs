@@ -61,7 +61,7 @@ namespace UpdateTest {
                 }
 
                 System.Diagnostics.Process copiedTest = new System.Diagnostics.Process();
-                copiedTest.StartInfo.FileName = "Updater.exe";
+                copiedTest.StartInfo.FileName = @"C:\Program Files\PridaNo\TorraNix\Updater.exe";
                 copiedTest.StartInfo.WorkingDirectory = @"C:\Program Files\PridaNo\TorraNix\";
                 System.Diagnostics.Trace.WriteLine("ZALTATRA: ReLaunching Updater.exe");
                 copiedTest.Start();

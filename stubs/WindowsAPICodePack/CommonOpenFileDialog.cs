@@ -1,5 +1,6 @@
 // Stand-in for Microsoft.WindowsAPICodePack.Dialogs (Microsoft.WindowsAPICodePack-Shell), which no
-// registry serves. Only the members TorraNix calls; the work is done by WPF's own file dialogs.
+// registry serves. Only the members TorraNix calls; its callers all pick a folder, which WPF's own
+// OpenFolderDialog does.
 namespace Microsoft.WindowsAPICodePack.Dialogs
 {
     public enum CommonFileDialogResult
@@ -17,22 +18,11 @@ namespace Microsoft.WindowsAPICodePack.Dialogs
 
         public CommonFileDialogResult ShowDialog()
         {
-            if (IsFolderPicker)
+            Microsoft.Win32.OpenFolderDialog dialog = new Microsoft.Win32.OpenFolderDialog();
+            dialog.InitialDirectory = InitialDirectory ?? "";
+            if (dialog.ShowDialog() == true)
             {
-                Microsoft.Win32.OpenFolderDialog folderDialog = new Microsoft.Win32.OpenFolderDialog();
-                folderDialog.InitialDirectory = InitialDirectory ?? "";
-                if (folderDialog.ShowDialog() == true)
-                {
-                    FileName = folderDialog.FolderName;
-                    return CommonFileDialogResult.Ok;
-                }
-                return CommonFileDialogResult.Cancel;
-            }
-            Microsoft.Win32.OpenFileDialog fileDialog = new Microsoft.Win32.OpenFileDialog();
-            fileDialog.InitialDirectory = InitialDirectory ?? "";
-            if (fileDialog.ShowDialog() == true)
-            {
-                FileName = fileDialog.FileName;
+                FileName = dialog.FolderName;
                 return CommonFileDialogResult.Ok;
             }
             return CommonFileDialogResult.Cancel;

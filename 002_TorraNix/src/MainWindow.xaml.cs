@@ -30,6 +30,7 @@ namespace TorraNix
         /// Set while the user holds the progress slider, so the player's updates don't move it.
         /// </summary>
         private bool seeking;
+        private bool closed;
 
         public MainWindow()
         {
@@ -38,6 +39,8 @@ namespace TorraNix
             computerMusicManager = new ComputerMusicManager(this);
             playlistManager = new PlaylistManager(this);
             musicPlayer = new MusicPlayer(this);
+            // The slider handles a press on its track itself, so the handler must see handled presses.
+            ProgressSlider.AddHandler(PreviewMouseLeftButtonDownEvent, new MouseButtonEventHandler(Progress_MouseDown), true);
             // The cached library arrives on a worker thread, so the tab is built on the dispatcher.
             computerMusicManager.RegisterOnMusicRefresh(() => Dispatcher.InvokeAsync(ShowAllMusic));
         }
@@ -48,20 +51,31 @@ namespace TorraNix
         protected override void OnSourceInitialized(EventArgs e)
         {
             base.OnSourceInitialized(e);
-            deviceManager = new DeviceManager(this);
-            deviceManager.OnInit();
             managedDispatcher.InvokeOutsideUIThread(() =>
             {
                 computerMusicManager.RefreshData(true);
+                // A player's songs are checked against the library, so players are looked for
+                // only once it has loaded.
+                Dispatcher.InvokeAsync(StartDeviceManager);
                 playlistManager.LoadAllPlaylistsAsync(() => { });
             });
+        }
+
+        private void StartDeviceManager()
+        {
+            if (!closed)
+            {
+                deviceManager = new DeviceManager(this);
+                deviceManager.OnInit();
+            }
         }
 
         protected override void OnClosed(EventArgs e)
         {
             base.OnClosed(e);
+            closed = true;
             playlistManager.SaveAllOpenPlaylists();
-            deviceManager.OnClose();
+            deviceManager?.OnClose();
         }
 
         private void ShowAllMusic()

@@ -26,7 +26,7 @@ namespace PhoneStandIn
 
         public PhoneServer(string storageFolder, string appsFolder)
         {
-            storage = Path.GetFullPath(storageFolder);
+            storage = Path.TrimEndingDirectorySeparator(Path.GetFullPath(storageFolder));
             apps = appsFolder == null ? new string[0] : Directory.GetFiles(appsFolder, "*.png").OrderBy(f => f).ToArray();
         }
 

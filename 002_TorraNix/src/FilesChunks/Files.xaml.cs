@@ -322,6 +322,8 @@ namespace TorraNix.FilesChunks
                     }
                     List<MibeBex.ClientSession.FileInfo> requestFiles = new List<MibeBex.ClientSession.FileInfo>();
                     string prefix = MibeBex.ClientSession.Utils.CommonPrefix(paths[0], paths);
+                    // Cut back to the common folder, as Tab_Drop's prefix is, so whole names go.
+                    prefix = prefix.Substring(0, Math.Max(0, prefix.LastIndexOfAny(new[] { '/', '\\' })));
                     for(int j = 0; j < paths.Length; j++)
                     {
                         requestFiles.Add(MibeBex.ClientSession.FileInfo.fromPath(paths[j], prefix));

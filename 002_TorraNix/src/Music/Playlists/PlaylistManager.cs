@@ -142,8 +142,8 @@ namespace TorraNix.Music.Playlists
         public bool TryAddPlaylist(Playlist toAdd)
         {
             // Rejects a name that is already open or that GetDeviceByName resolves, leaving disk
-            // and tabs untouched.
-            if (loadedPlaylists.ContainsKey(toAdd.name) || main.deviceManager.GetDeviceByName(toAdd.name) != null)
+            // and tabs untouched. The device manager is made once the library has loaded.
+            if (loadedPlaylists.ContainsKey(toAdd.name) || main.deviceManager?.GetDeviceByName(toAdd.name) != null)
             {
                 return false;
             }

@@ -15,6 +15,10 @@ namespace Tests
                 File.WriteAllText("Version.txt", "1.12.3");
                 Assert.Equal(new[] { 1, 12, 3 }, new Downloader().GetVersion());
 
+                // The check against the server (out of reach here) keeps the installed version.
+                Assert.True(new Downloader().IsCurrentVersion());
+                Assert.Equal("1.12.3", File.ReadAllText("Version.txt"));
+
                 File.WriteAllText("Version.txt", "one.two.three");
                 Assert.Equal(new[] { 0, 0, 0 }, new Downloader().GetVersion());
                 Assert.Equal("one.two.three", File.ReadAllText("Version.txt"));

@@ -11,6 +11,12 @@ namespace UpdateTest {
         static Uri release32Uri = new Uri("https://downloads.example/musicmanager/Release32.zip"); 
         static Uri release64Uri = new Uri("https://downloads.example/musicmanager/Release64.zip");
 
+        string remoteVersionTxt;
+
+        public void SaveRemoteVersion() {
+            File.WriteAllText("Version.txt", remoteVersionTxt);
+        }
+
         public int[] GetVersion() {
             int major = 0;
             int minor = 0;
@@ -38,14 +44,25 @@ namespace UpdateTest {
         }
 
         public bool IsCurrentVersion() {
+            // Version.txt names the installed release: 0.0.0 while there is none, and the
+            // remote version only once that release is extracted (SaveRemoteVersion).
+            if(VerifyVersionTxt() == false) {
+                File.WriteAllText("Version.txt", "0.0.0");
+            }
+            string installedVersionTxt = File.ReadAllText("Version.txt");
             int[] currentVersion = GetVersion();
             DownloadVersionTxt();
             int[] remoteVersion = GetVersion();
+            remoteVersionTxt = File.Exists("Version.txt") ? File.ReadAllText("Version.txt") : installedVersionTxt;
+            File.WriteAllText("Version.txt", installedVersionTxt);
 
             if(currentVersion.Length == remoteVersion.Length) {
                 for(int i = 0; i < remoteVersion.Length;i++) {
                     if(remoteVersion[i] > currentVersion[i]) {
                         return false;
+                    }
+                    if(remoteVersion[i] < currentVersion[i]) {
+                        return true;
                     }
                 }
                 return true;

@@ -99,6 +99,7 @@ namespace UpdateTest {
                 CleanupOldRelease();
                     ExtractRelease(false);
                     File.Delete(GetZipVersion());
+                downloader.SaveRemoteVersion();
                 CreateStartMenuShortcuts(mw);
 
                     mw.LaunchZALTATRA();

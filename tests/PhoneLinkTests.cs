@@ -105,6 +105,13 @@ namespace Tests
             Assert.Equal(new[] { "/Music/a.mp3", "/Music/b.mp3" }, songs.Select(f => f.pathFromRoot));
             Assert.Equal(new long[] { 6, 7 }, songs.Select(f => f.length));
             Assert.All(songs, f => Assert.False(f.isDirectory));
+
+            // The local file system asks the phone for nothing; switching back lists the root again.
+            callbacks.loaded.Reset();
+            client.fileReceiver.setUseLocalFileSystem(true);
+            client.fileReceiver.setUseLocalFileSystem(false);
+            Assert.True(callbacks.loaded.WaitOne(timeout));
+            Assert.Equal("/Music", Assert.Single(client.fileReceiver.currentDirectoryFiles).pathFromRoot);
         }
 
         [Fact]
@@ -141,6 +148,12 @@ namespace Tests
                 Assert.True(callbacks.transferred.WaitOne(timeout));
                 Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(storage, "album", "song.bin")));
                 Assert.Equal("notes", File.ReadAllText(Path.Combine(storage, "album", "notes.txt")));
+                Assert.All(files, f => Assert.True(f.isTransferred));
+
+                PhoneFile song = files.Single(f => f.getFileName() == "song.bin");
+                Assert.Equal(File.GetLastWriteTime(Path.Combine(local, "album", "song.bin")).ToShortDateString(), song.getDateString());
+                song.delete();
+                Assert.False(File.Exists(Path.Combine(local, "album", "song.bin")));
             }
             finally
             {
@@ -190,6 +203,14 @@ namespace Tests
 
             Assert.True(got.Wait(10000));
             Assert.Equal("touch_0_10_20_0_1", received);
+
+            // The receiver goes away and the client stops while touches are still being sent.
+            receiver.StopThread();
+            for (int i = 0; i < 1000; i++)
+            {
+                touch.writeTouch(i, i, TouchType.move);
+            }
+            touch.Stop();
         }
 
         [Fact]

@@ -120,7 +120,7 @@ namespace TorraNix.FilesChunks
                     double speed = finSizes / span.TotalSeconds;
                     double secondsRemaining = remainingSizes / speed;
                     
-                    int minRemaining = TimeSpan.FromSeconds(secondsRemaining).Minutes;
+                    int minRemaining = (int)TimeSpan.FromSeconds(secondsRemaining).TotalMinutes;
                     int secRemaining = TimeSpan.FromSeconds(secondsRemaining).Seconds;
                     String eta = (minRemaining <= 0 ? "00" : minRemaining.ToString()) + ":" + (secRemaining <= 0 ? "00" : secRemaining.ToString());
                     waitWindow.setLabel("Please wait while " + tfi.ToString() + " files are transfered.\n" +

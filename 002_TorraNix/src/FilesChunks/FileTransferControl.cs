@@ -32,7 +32,7 @@ namespace TorraNix.FilesChunks
             {
                 this.icon.Source = new BitmapImage(new Uri("pack://application:,,,/FilesChunks/Remote/transfer_waiting.png"));
             }
-            this.filename.Content = file.pathFromRoot.Substring(file.pathFromRoot.LastIndexOf('/'));
+            this.filename.Content = file.pathFromRoot.Substring(file.pathFromRoot.LastIndexOf('/') + 1);
             this.size.Content = file.getSizeString();
         }
     }

@@ -28,7 +28,7 @@ namespace TorraNix.FilesChunks
         bool filesFromDelphin;
         /// <summary>
         /// While set, navigation, selection, deletion and transfer requests are ignored. It is
-        /// cleared in TransferEnd.
+        /// set in TransferStart and cleared in TransferEnd.
         /// </summary>
         bool transfering;
 
@@ -146,6 +146,7 @@ namespace TorraNix.FilesChunks
         {
             System.Windows.Application.Current.Dispatcher.Invoke(() =>
             {
+                transfering = true;
                 // The panel gets the receiver's own requested list with an empty prefix, plus the
                 // direction flag from the last request made on this screen.
                 TransferChunk.setTransfers(client.fileReceiver.requestedTransfers, "", client, filesFromDelphin);

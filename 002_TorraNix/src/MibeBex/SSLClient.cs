@@ -121,6 +121,7 @@ namespace TorraNix.MibeBex
                     bool started = StartClient();
                     if (started)
                     {
+                        currentReconnectAttempts = 0;
                         readLoop();
                     }
                     else

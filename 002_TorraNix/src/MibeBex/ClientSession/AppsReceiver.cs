@@ -48,11 +48,12 @@ namespace TorraNix.MibeBex.ClientSession
 
             switch (command)
             {
+                // A label may hold commas, so a label takes the rest of the message.
                 case "favorites":
-                    onFavorites(data0);
+                    onFavorites(string.Join(",", token.Skip(1)));
                     break;
                 case "list":
-                    onList(data0, data1);
+                    onList(data0, string.Join(",", token.Skip(2)));
                     break;
                 case "icon":
                     onIcon(data0, data1);

@@ -124,14 +124,14 @@ namespace TorraNix.MibeBex.ClientSession
                         if (!int.TryParse(arg0, out int next))
                             break;
                         callback.DatasetChanged();
+                        // send,<i> confirms file i-1; send,<count> confirms the last one.
+                        if (next > 0 && next <= requestedTransfers.Count)
+                        {
+                            requestedTransfers[next - 1].isTransferred = true;
+                            lastFileTransferred = next;
+                        }
                         if (next > -1 && next < requestedTransfers.Count)
                         {
-                            if (next > 0)
-                            {
-                                requestedTransfers[next - 1].isTransferred = true;
-                                lastFileTransferred = next;
-                            }
-
                             client.connectionManager.Write(tag, "receive," + next + "," + requestedTransfers[next].getBase64());
                         }
                         if (next >= requestedTransfers.Count)
@@ -286,7 +286,8 @@ namespace TorraNix.MibeBex.ClientSession
 
         void updateFileInfos()
         {
-            isDoneLoading = false;
+            // The local file system asks the phone for nothing, so its loading is done at once.
+            isDoneLoading = useLocalFileSystem;
             if (!useLocalFileSystem)
                 client.connectionManager.Write(tag, "enumerate," + currentDirectory);
         }
@@ -326,7 +327,7 @@ namespace TorraNix.MibeBex.ClientSession
         {
             if (isLocal)
             {
-                System.IO.File.Delete(pathFromRoot);
+                System.IO.File.Delete(prefix + pathFromRoot);
             }
         }
 
@@ -519,7 +520,7 @@ namespace TorraNix.MibeBex.ClientSession
                 result.isDirectory = false;
                 System.IO.FileInfo info = new System.IO.FileInfo(path);
                 result.length = info.Length;
-                result.lastModified = info.LastWriteTime.ToFileTimeUtc();
+                result.lastModified = new DateTimeOffset(info.LastWriteTimeUtc).ToUnixTimeMilliseconds();
                 return result;
             }
             else if (System.IO.Directory.Exists(path))

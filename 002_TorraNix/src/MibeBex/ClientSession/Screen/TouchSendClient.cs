@@ -43,7 +43,7 @@ namespace TorraNix.MibeBex.ClientSession.Screen
                     }
             }
 
-            byte[] buffer = Encoding.UTF8.GetBytes("touch_" + (int)touch + "_" + x + "_" + y + "_" + touchCounter + "_" + touchState);
+            byte[] buffer = Encoding.UTF8.GetBytes("touch_" + (int)touch + "_" + x + "_" + y + "_" + touchCounter++ + "_" + touchState);
             touchClient.Send(encryption.Encrypt(buffer));
         }
     }

@@ -93,7 +93,13 @@ namespace TorraNix.MibeBex.ClientSession.Screen
                 byte[] data;
                 while (writeQueue.TryDequeue(out data))
                 {
-                    socket.Send(data);
+                    // StopThread closes the socket under a send that is under way.
+                    try
+                    {
+                        socket.Send(data);
+                    }
+                    catch (ObjectDisposedException) { }
+                    catch (SocketException) { }
                 }
                 Thread.Sleep(1);
             }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -94,6 +95,22 @@ namespace Tests
             album.Dedup();
 
             Assert.Equal(new[] { ("B", 192), ("A", 320) }, album.songs.Select(s => (s.Name, s.bitRateKbps)));
+        }
+
+        [Fact]
+        public void PlaylistOfArtistsListsItsSongsAndDedupsThemUnsorted()
+        {
+            Artist band = new Artist(null, "Band");
+            band.AddSong(Song("A", "Album", 1, 128));
+            band.AddSong(Song("B", "Album", 2, 192));
+            band.AddSong(Song("A", "Album", 1, 320));
+            Playlist playlist = new Playlist(null, new Dictionary<string, Artist> { ["Band"] = band }, 3);
+            Assert.Equal(3, playlist.GetSongsOrdered().Count);
+
+            playlist.Dedup();
+
+            Assert.Equal(new[] { ("A", 320), ("B", 192) }, playlist.GetSongsOrdered().Select(s => (s.Name, s.bitRateKbps)).OrderBy(s => s.Name));
+            Assert.Equal(2, playlist.totalSongs);
         }
 
         [Fact]

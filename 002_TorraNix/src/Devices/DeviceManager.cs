@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
 using System.Management;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
@@ -202,6 +203,9 @@ namespace TorraNix.Devices
             {
                 return;
             }
+            // The players' state before the query: a failed query tells nothing of which players
+            // are present, so they keep it.
+            List<(UADevice device, bool connected, string pathPrefix)> before = devicesByName.Values.Select(device => (device, device.connected, device.pathPrefix)).ToList();
             try
             {
                 // Every device is marked absent first, so any player the parse below does not find
@@ -216,6 +220,8 @@ namespace TorraNix.Devices
             catch (ManagementException err)
             {
                 Trace.WriteLine(err.ToString());
+                before.ForEach(state => (state.device.connected, state.device.pathPrefix) = (state.connected, state.pathPrefix));
+                return;
             }
             foreach (KeyValuePair<string, UADevice> entry in devicesByName)
             {
@@ -248,9 +254,10 @@ namespace TorraNix.Devices
                 }
 
                 // The volume list is queried again for each device.
-                ManagementObjectSearcher searcher2 = new ManagementObjectSearcher(@"root\Microsoft\Windows\Storage", "SELECT * FROM MSFT_Volume");
+                using ManagementObjectSearcher searcher2 = new ManagementObjectSearcher(@"root\Microsoft\Windows\Storage", "SELECT * FROM MSFT_Volume");
+                using ManagementObjectCollection volumes = searcher2.Get();
 
-                foreach (ManagementObject queryObj in searcher2.Get())
+                foreach (ManagementObject queryObj in volumes)
                 {
                     String UID = (String)queryObj["UniqueId"];
                     int letter;

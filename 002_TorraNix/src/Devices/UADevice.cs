@@ -49,6 +49,10 @@ namespace TorraNix.Devices
         private ComboBox selectionBoxCache;
         private StackPanel DeviceInfoBlock;
         /// <summary>
+        /// The playlist-change callbacks of the tab's header, removed with the tab.
+        /// </summary>
+        private List<Action> headerCallbacks = new List<Action>();
+        /// <summary>
         /// Only GetUADevices creates instances, so every device carries a fixed name, model string
         /// and format list.
         /// </summary>
@@ -99,7 +103,8 @@ namespace TorraNix.Devices
                 // Escapes the model for a WQL string literal. Backslashes are doubled before
                 // quotes are escaped so that the quote escapes are not doubled again.
                 string escapedModel = (deviceModel ?? "").Replace("\\", "\\\\").Replace("'", "\\'");
-                ManagementObjectSearcher searcher1 = new ManagementObjectSearcher(@"root\CIMV2", "SELECT * FROM Win32_DiskDrive WHERE Model='" + escapedModel + "'");
+                using ManagementObjectSearcher searcher1 = new ManagementObjectSearcher(@"root\CIMV2", "SELECT * FROM Win32_DiskDrive WHERE Model='" + escapedModel + "'");
+                using ManagementObjectCollection disks = searcher1.Get();
 
                 String device = "";
                 String dependent = "";
@@ -108,7 +113,7 @@ namespace TorraNix.Devices
                 int found = 0;
                 // When several disks share the model, the last one's ID and serial are kept. found
                 // counts them for the check further down.
-                foreach (ManagementObject queryObj in searcher1.Get())
+                foreach (ManagementObject queryObj in disks)
                 {
                     found++;
                     device = (String)queryObj["DeviceID"];
@@ -121,9 +126,10 @@ namespace TorraNix.Devices
                 }
 
                 //Select * From Win32_DiskDriveToDiskPartition
-                ManagementObjectSearcher searcher2 = new ManagementObjectSearcher(@"root\CIMV2", "SELECT * FROM Win32_DiskDriveToDiskPartition");
+                using ManagementObjectSearcher searcher2 = new ManagementObjectSearcher(@"root\CIMV2", "SELECT * FROM Win32_DiskDriveToDiskPartition");
+                using ManagementObjectCollection partitions = searcher2.Get();
 
-                foreach (ManagementObject queryObj in searcher2.Get())
+                foreach (ManagementObject queryObj in partitions)
                 {
                     // Antecedent is a WMI object path naming the disk, so this is a
                     // case-insensitive substring test. If the disk has several partitions, the
@@ -135,9 +141,10 @@ namespace TorraNix.Devices
                 }
 
                 //Select * From Win32_LogicalDiskToPartition
-                ManagementObjectSearcher searcher3 = new ManagementObjectSearcher(@"root\CIMV2", "SELECT * FROM Win32_LogicalDiskToPartition");
+                using ManagementObjectSearcher searcher3 = new ManagementObjectSearcher(@"root\CIMV2", "SELECT * FROM Win32_LogicalDiskToPartition");
+                using ManagementObjectCollection logicalDisks = searcher3.Get();
 
-                foreach (ManagementObject queryObj in searcher3.Get())
+                foreach (ManagementObject queryObj in logicalDisks)
                 {
                     // Both sides are full WMI object paths, so only an exact match counts.
                     if ((String)queryObj["Antecedent"] == dependent)
@@ -208,9 +215,17 @@ namespace TorraNix.Devices
                             String src = data.parentPath + data.path;
                             // data.path may include folders below the drive root, so they are
                             // created first. For example, "E:\" + "Album\song.mp3" needs E:\Album.
-                            Directory.CreateDirectory(Directory.GetParent(dest).FullName);
-                            File.Copy(src, dest);
-                            Trace.WriteLine("Uploaded: " + data.Name);
+                            // A copy that fails, on a full or unplugged player, is logged and skipped.
+                            try
+                            {
+                                Directory.CreateDirectory(Directory.GetParent(dest).FullName);
+                                File.Copy(src, dest);
+                                Trace.WriteLine("Uploaded: " + data.Name);
+                            }
+                            catch (Exception e)
+                            {
+                                Trace.WriteLine(data.Name + " failed to upload\n" + e);
+                            }
                         }
 
 
@@ -348,6 +363,9 @@ namespace TorraNix.Devices
                 {
                     dm.main.RemovePlaylistTab(tab);
                 }
+                // The removed tab's header no longer follows the playlists.
+                headerCallbacks.ForEach(callback => dm.main.playlistManager.RemovePlaylistChangeCallback(callback));
+                headerCallbacks.Clear();
 
             }
         }
@@ -474,7 +492,7 @@ namespace TorraNix.Devices
             DeviceInfoBlock.Children.Add(deviceInfo);
 
             this.selectionBoxCache = dm.main.playlistManager.GetPlaylistSelectionComboBox();
-            dm.main.playlistManager.AddPlaylistChangeCallback(() =>
+            headerCallbacks.Add(() =>
             {
                 this.selectionBoxCache = dm.main.playlistManager.GetPlaylistSelectionComboBox();
             });
@@ -496,7 +514,7 @@ namespace TorraNix.Devices
 
             DeviceInfoBlock.Children.Add(clearDeviceButton);
 
-            dm.main.playlistManager.AddPlaylistChangeCallback(() =>
+            headerCallbacks.Add(() =>
             {
                 // Removes the old block before adding its replacement so column 0 never holds two.
                 header.Children.Remove(DeviceInfoBlock);
@@ -537,6 +555,7 @@ namespace TorraNix.Devices
                 clearDeviceButton.Padding = new Thickness(5);
                 DeviceInfoBlock.Children.Add(clearDeviceButton);
             });
+            headerCallbacks.ForEach(dm.main.playlistManager.AddPlaylistChangeCallback);
             return headerBorder;
         }
 
@@ -590,6 +609,14 @@ namespace TorraNix.Devices
         private void UploadSelectedPlaylist_Click(object sender, RoutedEventArgs e)
         {
             Playlist selectedPlaylist = dm.main.playlistManager.GetComboBoxPlaylist(selectionBoxCache.SelectedIndex);
+            // Nothing is chosen, or the last upload still reads songsToAdd.
+            if (selectedPlaylist == null || uploadingData)
+                return;
+            // The question below says the songs are backed up, so they are backed up first.
+            if (!isBackedUp && deviceMusic != null)
+                dm.main.computerMusicManager.EnsureSongsAreOnComputer(this);
+            if (!isBackedUp)
+                return;
             if (MessageBox.Show("You are about to upload " + selectedPlaylist.name + " to your " + name + "\nDoing so will delete everything currently on your " + name + "\nAll songs not already on your computer have been backed up.\nDo you want to continue loading " + selectedPlaylist.name + " onto your " + name, "MELNENIA Music Manager", MessageBoxButton.YesNo) == MessageBoxResult.Yes)
             {
                 // The device is emptied before the playlist is queued.
@@ -605,6 +632,7 @@ namespace TorraNix.Devices
                 }
                 // Drops anything queued earlier so only the selected playlist is copied.
                 songsToAdd.Clear();
+                bytesToAdd = 0;
                 Add(selectedPlaylist);
                 // The total is the number of songs that passed the space check, which matches the
                 // number of per-item callbacks.
@@ -615,6 +643,7 @@ namespace TorraNix.Devices
                     progress.Close();
                     // Emptied only after the worker finishes, since it reads the list until then.
                     songsToAdd.Clear();
+                    bytesToAdd = 0;
                     BuildPlaylist();
 
 

@@ -218,7 +218,7 @@ namespace TorraNix.Music
                 {
                     AddButton.Style = pm.main.FindResource("PlusButtonStyle") as Style;
                     AddPressed = false;
-                });
+                }, TaskScheduler.FromCurrentSynchronizationContext());
             }
             else
             {

@@ -59,10 +59,11 @@ public class ComputerMusicManager
                 main.managedDispatcher.InvokeOutsideUIThread(() =>
                 {
                     Directory.CreateDirectory(musicFolderPath);
+                    bool copyFailed = false;
                     for (int i = 0; i < songsNeedingBackup.Count; i++)
                     {
                         // A failed copy is traced and skipped without advancing the progress bar.
-                        // The device is still marked as backed up once the loop ends.
+                        // The device then counts as backed up only if every copy succeeded.
                         try
                         {
                             Directory.CreateDirectory(Path.GetDirectoryName(songsNeedingBackup[i].to));
@@ -72,12 +73,13 @@ public class ComputerMusicManager
                         catch (Exception e)
                         {
                             Trace.WriteLine(e.StackTrace);
+                            copyFailed = true;
                         }
                     }
 
                     main.Dispatcher.Invoke(() =>
                     {
-                        container.isBackedUp = true;
+                        container.isBackedUp = !copyFailed;
                         container.UpdateDeviceInfoText();
                     });
                 });

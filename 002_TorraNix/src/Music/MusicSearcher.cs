@@ -63,9 +63,9 @@ public class MusicSearcher
         });
         try
         {
-            // An exception here, for example from a folder that cannot be read, stops enumeration.
-            // Files already queued are still processed.
-            foreach (var file in d.EnumerateFiles("*.*", SearchOption.AllDirectories))
+            // A folder that cannot be read is skipped. Any other exception here stops enumeration;
+            // files already queued are still processed.
+            foreach (var file in d.EnumerateFiles("*.*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 }))
             {
                 // Names starting with '.' are skipped as hidden or system files.
                 if (file.Name.First() == '.' || !supportedFormatExtensions.Contains(file.Extension))

@@ -22,10 +22,11 @@ namespace TorraNix.Music
             this.needsConversion = needsConversion;
             this.requestedFormat = format;
 
-            Converter.GetInstance().EnqueueTicket(this);
-
             isConversionFinished = false;
             didConversionFail = false;
+
+            // Last, as the converter thread may finish the ticket at once.
+            Converter.GetInstance().EnqueueTicket(this);
         }
 
         public void SetConverted(SongData converted)
@@ -47,7 +48,8 @@ namespace TorraNix.Music
 
         public string GetConversionPath()
         {
-            string path = (util.GetLocalDirectory() + @"\out" + Path.ChangeExtension(toConvert.path, requestedFormat.extension));
+            // Join puts one separator between the folder and a path that may start with one or not.
+            string path = Path.Join(util.GetLocalDirectory() + @"\out", Path.ChangeExtension(toConvert.path, requestedFormat.extension));
             if (path.Length >= 259)
             {
                 Trace.WriteLine(path + "\ntoo long");

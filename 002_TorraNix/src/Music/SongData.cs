@@ -384,7 +384,7 @@ public class SongData : IComparable<SongData>
             {
                 AddButton.Style = parentPlaylist.pm.main.FindResource("PlusButtonStyle") as Style;
                 AddPressed = false;
-            });
+            }, TaskScheduler.FromCurrentSynchronizationContext());
         }
         else
         {

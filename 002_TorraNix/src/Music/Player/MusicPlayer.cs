@@ -61,7 +61,10 @@ namespace TorraNix.Music.Player
         //callback for the media player
         private void MediaPlayer_MediaFailed(object sender, ExceptionEventArgs e)
         {
-            // A file that fails to open is skipped by moving to the next song.
+            // A file that fails to open is skipped by moving to the next song; repeat-song mode,
+            // which stays on its song, steps past it first.
+            if (loopState == LoopStates.repeatSong)
+                playLocation++;
             PlayNext();
             return;
         }
@@ -112,7 +115,10 @@ namespace TorraNix.Music.Player
                 {
                     songsToPlay = currentlyPlaying.GetSongsOrdered();
                 }
-                // playLocation is not reset, so playback resumes from the current queue position.
+                // Playback resumes from the current queue position, or from the top once the
+                // queue has played to its end.
+                if (playLocation >= songsToPlay.Count)
+                    playLocation = 0;
                 PlayNext();
                 return;
             }
@@ -177,6 +183,9 @@ namespace TorraNix.Music.Player
         public void Shuffle()
         {
             isShuffle = !isShuffle;
+            // Leaving repeat-song goes back to one past the song now playing.
+            if (loopState == LoopStates.repeatSong && !isStopped)
+                playLocation++;
             // Turning shuffle on or off resets looping to normal.
             loopState = LoopStates.normal;
         }
@@ -197,12 +206,19 @@ namespace TorraNix.Music.Player
                 case LoopStates.repeatPlaylist:
                     {
                         loopState = LoopStates.repeatSong;
+                        // Repeat-song plays the song at playLocation, so it steps back from one
+                        // past the song now playing to that song.
+                        if (playLocation > 0 && !isStopped)
+                            playLocation--;
                         isShuffle = false;
                         break;
                     }
                 case LoopStates.repeatSong:
                     {
                         loopState = LoopStates.normal;
+                        // Back to one past the song now playing.
+                        if (!isStopped)
+                            playLocation++;
                         isShuffle = false;
                         break;
                     }
@@ -273,8 +289,9 @@ namespace TorraNix.Music.Player
         public void SetPlaylistToPlay(Playlist toPlay)
         {
             currentlyPlaying = toPlay;
-            // The new list replaces the queue, but playLocation keeps its value.
+            // The new list replaces the queue and plays from its start.
             songsToPlay = currentlyPlaying.GetSongsOrdered();
+            playLocation = 0;
         }
 
         public void TryPlaySong(SongData toPlay, Playlist playlist)
@@ -295,7 +312,7 @@ namespace TorraNix.Music.Player
         //get the next song from the order it was added, non shuffled
         private bool TryGetNextSong(out SongData song)
         {
-            if (songsToPlay.Count == 0)
+            if (songsToPlay == null || songsToPlay.Count == 0)
             {
                 song = null;
                 return false;

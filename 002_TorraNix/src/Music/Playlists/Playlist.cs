@@ -64,6 +64,7 @@ namespace TorraNix.Music.Playlists
             this.pm = pm;
             this.artists = artists;
             this.totalSongs = totalSongs;
+            songsUnsorted = artists.OrderBy(key => key.Key).SelectMany(artist => artist.Value.GetSongsOrdered()).ToList();
         }
 
         /// <summary>
@@ -160,6 +161,10 @@ namespace TorraNix.Music.Playlists
             {
                 artist.Value.Dedup();
             }
+            // The unsorted list keeps its order and drops the songs the albums let go.
+            HashSet<SongData> kept = new HashSet<SongData>(artists.Values.SelectMany(artist => artist.GetSongsOrdered()), ReferenceEqualityComparer.Instance);
+            songsUnsorted.RemoveAll(song => !kept.Contains(song));
+            totalSongs = songsUnsorted.Count;
         }
 
         /// <summary>
@@ -488,7 +493,7 @@ namespace TorraNix.Music.Playlists
                 {
                     AddButton.Style = pm.main.FindResource("PlusButtonStyle") as Style;
                     AddPressed = false;
-                });
+                }, TaskScheduler.FromCurrentSynchronizationContext());
             }
             else
             {

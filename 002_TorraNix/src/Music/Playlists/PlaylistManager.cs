@@ -147,9 +147,11 @@ namespace TorraNix.Music.Playlists
             {
                 return false;
             }
-            // Written to disk before registering, so the file exists under this name when
-            // callbacks and the management tab look for it.
-            Save(toAdd);
+            // A new playlist is written to disk before registering, so the file exists under this
+            // name when callbacks and the management tab look for it. One opened from disk has its
+            // metadata and its file already, which keeps the songs that did not load.
+            if (toAdd.metadata == null)
+                Save(toAdd);
             loadedPlaylists.Add(toAdd.name, toAdd);
             main.AddPlaylistTabLast(toAdd.GetSongTab(toAdd.name, false), true);
             if(onPlaylistLoadFinished != null)
@@ -306,8 +308,10 @@ namespace TorraNix.Music.Playlists
             for (int i = 0; i < unloadedPlaylists.Count; i++)
             {
                 string playlist = unloadedPlaylists[i].path;
+                if (loadedPlaylists.ContainsKey(util.GetPlaylistNameFromPath(playlist)))
+                    continue;
                 MenuItem playlistSelection = new MenuItem();
-                playlistSelection.Header = playlist;
+                playlistSelection.Header = util.GetPlaylistNameFromPath(playlist);
                 playlistSelection.Click += (sender, e) =>
                 {
                     Playlist p = AddPlaylist(playlist);
@@ -643,13 +647,14 @@ namespace TorraNix.Music.Playlists
                                 // of extension).
                                 playlist.name = path.Substring(pathPrefix.Length);
                                 playlist.name = playlist.name.Substring(0, playlist.name.Length - extension.Length);
-                                loadedPlaylists.Add(playlist.name, playlist);
                                 // WPF controls must be created on the UI thread, so the tab is
                                 // built inside Dispatcher.Invoke. This also blocks the loader
-                                // thread until the tab is added.
+                                // thread until the tab is added. The playlist is registered there
+                                // too, where the user opens playlists; one already opened stays.
                                 Application.Current.Dispatcher.Invoke(() =>
                                 {
-                                    main.AddPlaylistTabLast(playlist.GetSongTab(playlist.name, false), false);
+                                    if (loadedPlaylists.TryAdd(playlist.name, playlist))
+                                        main.AddPlaylistTabLast(playlist.GetSongTab(playlist.name, false), false);
                                 });
                             }
                         }

@@ -92,9 +92,9 @@ namespace UpdateTest {
                 File.Delete("Version.txt");
             }
 
-            using(var bar = new WebClient()) {
+            using(var webClient = new WebClient()) {
                 try {
-                    bar.DownloadFile(versionUri, "Version.txt");
+                    webClient.DownloadFile(versionUri, "Version.txt");
                 }catch(WebException e) {
                     System.Diagnostics.Trace.WriteLine(e.StackTrace);
                 }
@@ -106,10 +106,10 @@ namespace UpdateTest {
             if(File.Exists(GetZipVersion())) {
                 File.Delete(GetZipVersion());
             }
-            using(var bar = new WebClient()) {
+            using(var webClient = new WebClient()) {
                 try {
-                    bar.DownloadProgressChanged += new System.Net.DownloadProgressChangedEventHandler(mw.bar_DownloadProgressChanged);
-                    bar.DownloadFileCompleted += new System.ComponentModel.AsyncCompletedEventHandler((object sender, AsyncCompletedEventArgs e) =>
+                    webClient.DownloadProgressChanged += new System.Net.DownloadProgressChangedEventHandler(mw.webClient_DownloadProgressChanged);
+                    webClient.DownloadFileCompleted += new System.ComponentModel.AsyncCompletedEventHandler((object sender, AsyncCompletedEventArgs e) =>
                     {
                         if(e.Error == null) {
                             onDownloadFinished();
@@ -117,7 +117,7 @@ namespace UpdateTest {
                             updater.OfflineUpdate(mw);
                         }
                     });
-                    bar.DownloadFileAsync(GetUriVersion(), GetZipVersion());
+                    webClient.DownloadFileAsync(GetUriVersion(), GetZipVersion());
 
                 }catch(WebException e) {
                     System.Diagnostics.Trace.WriteLine(e.StackTrace);

@@ -64,7 +64,7 @@ namespace UpdateTest {
             });
         }
 
-        public void bar_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e) {
+        public void webClient_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e) {
             Application.Current.Dispatcher.InvokeAsync(() =>
             {
                 DownloadBar.Value = e.ProgressPercentage;

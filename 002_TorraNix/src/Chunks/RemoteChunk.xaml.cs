@@ -67,10 +67,10 @@ namespace TorraNix.Chunks
 
         private void updateImageSize()
         {
-            double differenceScaleForWidth = renderTarget.ActualWidth;
+            double imageWidth = renderTarget.ActualWidth;
             // Height follows the control's aspect ratio at a fixed width of 320; a 400x500 control
             // gives 320x400. It applies only while no size has been set yet.
-            double differenceScaleForHeight = renderTarget.ActualHeight / differenceScaleForWidth;
+            double differenceScaleForHeight = renderTarget.ActualHeight / imageWidth;
             int newWidth = (int)320;
             int newHeight = (int)(320 * differenceScaleForHeight);
 
@@ -101,12 +101,12 @@ namespace TorraNix.Chunks
 
         private void renderTargetOnMouseDown(object sender, MouseButtonEventArgs e)
         {
-            double differenceScaleForWidth = ((Image)sender).ActualWidth;
-            double differenceScaleForHeight = ((Image)sender).ActualHeight;
+            double imageWidth = ((Image)sender).ActualWidth;
+            double imageHeight = ((Image)sender).ActualHeight;
             Point mousePos = e.GetPosition((Image)sender);
             // Maps control pixels to the 320x320 device space; Stretch="Fill" keeps this linear. A
             // click at (150,75) on a 300x150 image sends (160,160).
-            client.screenReceiver.writeTouch((int)(mousePos.X / differenceScaleForWidth * 320), (int)(mousePos.Y / differenceScaleForHeight * 320), TouchType.down);
+            client.screenReceiver.writeTouch((int)(mousePos.X / imageWidth * 320), (int)(mousePos.Y / imageHeight * 320), TouchType.down);
             moveStarted = true;
         }
         private void renderTargetOnMouseUp(object sender, MouseButtonEventArgs e)
@@ -116,12 +116,12 @@ namespace TorraNix.Chunks
             if (moveStarted)
             {
                 moveStarted = false;
-                double differenceScaleForWidth = ((Image)sender).ActualWidth;
-                double differenceScaleForHeight = ((Image)sender).ActualHeight;
+                double imageWidth = ((Image)sender).ActualWidth;
+                double imageHeight = ((Image)sender).ActualHeight;
                 Point mousePos = e.GetPosition((Image)sender);
                 // Resetting the counter lets the next drag's first move through.
                 mouseMovements = 0;
-                client.screenReceiver.writeTouch((int)(mousePos.X / differenceScaleForWidth * 320), (int)(mousePos.Y / differenceScaleForHeight * 320), TouchType.up);
+                client.screenReceiver.writeTouch((int)(mousePos.X / imageWidth * 320), (int)(mousePos.Y / imageHeight * 320), TouchType.up);
             }
 
         }
@@ -129,10 +129,10 @@ namespace TorraNix.Chunks
         {
             if (moveStarted && mouseInsideRenderTarget)
             {
-                double differenceScaleForWidth = ((Image)sender).ActualWidth;
-                double differenceScaleForHeight = ((Image)sender).ActualHeight;
+                double imageWidth = ((Image)sender).ActualWidth;
+                double imageHeight = ((Image)sender).ActualHeight;
                 Point mousePos = e.GetPosition((Image)sender);
-                Point converted = new Point(mousePos.X / differenceScaleForWidth * 320, mousePos.Y / differenceScaleForHeight * 320);
+                Point converted = new Point(mousePos.X / imageWidth * 320, mousePos.Y / imageHeight * 320);
                 // Moves to the same spot and throttled events are dropped.
                 if (converted != lastMousePositionInsideRenderTarget && mouseMovements == 0)
                 {
@@ -143,7 +143,7 @@ namespace TorraNix.Chunks
                     if (e.LeftButton == MouseButtonState.Released)
                     {
                         moveStarted = false;
-                        client.screenReceiver.writeTouch((int)(mousePos.X / differenceScaleForWidth * 320), (int)(mousePos.Y / differenceScaleForHeight * 320), TouchType.up);
+                        client.screenReceiver.writeTouch((int)(mousePos.X / imageWidth * 320), (int)(mousePos.Y / imageHeight * 320), TouchType.up);
                     }
                 }
 
@@ -191,10 +191,10 @@ namespace TorraNix.Chunks
 
         private void renderTargetMouseWheel(object sender, MouseWheelEventArgs e)
         {
-            double differenceScaleForWidth = renderTarget.ActualWidth;
-            double differenceScaleForHeight = renderTarget.ActualHeight;
+            double imageWidth = renderTarget.ActualWidth;
+            double imageHeight = renderTarget.ActualHeight;
             Point mousePos = e.GetPosition(renderTarget);
-            Point converted = new Point(mousePos.X / differenceScaleForWidth*320, mousePos.Y / differenceScaleForHeight*320);
+            Point converted = new Point(mousePos.X / imageWidth*320, mousePos.Y / imageHeight*320);
 
             // Positive delta scrolls up; a delta of zero counts as down.
             if(e.Delta > 0)

@@ -69,10 +69,10 @@ namespace TorraNix.FilesChunks
         }
 
         /// <summary>
-        /// Wired to MouseLeftButtonDown. The first press of a double-click has already toggled
-        /// selection before the second press calls cd.
+        /// The first press of a double-click has already toggled selection before the second press
+        /// calls cd.
         /// </summary>
-        private void Grid_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+        private void Grid_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             if (e.ClickCount == 2)
             {

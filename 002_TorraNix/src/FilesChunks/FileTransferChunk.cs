@@ -76,7 +76,7 @@ namespace TorraNix.FilesChunks
         public void TransferFinished()
         {
             // Empties the list passed to setTransfers, then closes the modal wait window so that
-            // ShowDialog in upload_click returns.
+            // ShowDialog in start_click returns.
             files.Clear();
             waitWindow.Close();
         }
@@ -85,9 +85,9 @@ namespace TorraNix.FilesChunks
         {
             if (client != null && files != null && files.Count > 0)
             {
-                int tfi = 0;
-                int fin = 0;
-                long finSizes = 0;
+                int remaining = 0;
+                int finished = 0;
+                long finishedSizes = 0;
                 long remainingSizes = 0;
                 TimeSpan span = timer.Elapsed;
                 for (int i = 0; i < files.Count; i++)
@@ -98,39 +98,39 @@ namespace TorraNix.FilesChunks
                         if (files[i].isTransferred)
                         {
                             Label l = (Label)transfers.Children[i];
-                            finSizes += files[i].length;
+                            finishedSizes += files[i].length;
                             l.Visibility = Visibility.Collapsed;
-                            fin++;
+                            finished++;
                         }
                         else
                         {
-                            tfi++;
+                            remaining++;
                             remainingSizes += files[i].length;
                         }
                     }
                 }
                 // Progress is by file count, not bytes: 3 of 4 finished gives 75.
-                waitWindow.updateProgress((int)(((double)fin / files.Count) * 100));
-                // Speed needs at least one finished file; with none, finSizes is zero and the
+                waitWindow.updateProgress((int)(((double)finished / files.Count) * 100));
+                // Speed needs at least one finished file; with none, finishedSizes is zero and the
                 // estimate would divide by zero speed.
-                if (fin > 0)
+                if (finished > 0)
                 {
                     // Average speed over finished files only: 10,000,000 bytes in 20 s is 500,000
                     // B/s, so 5,000,000 remaining bytes gives 10 s.
-                    double speed = finSizes / span.TotalSeconds;
+                    double speed = finishedSizes / span.TotalSeconds;
                     double secondsRemaining = remainingSizes / speed;
                     
                     int minRemaining = (int)TimeSpan.FromSeconds(secondsRemaining).TotalMinutes;
                     int secRemaining = TimeSpan.FromSeconds(secondsRemaining).Seconds;
                     String eta = (minRemaining <= 0 ? "00" : minRemaining.ToString()) + ":" + (secRemaining <= 0 ? "00" : secRemaining.ToString());
-                    waitWindow.setLabel("Please wait while " + tfi.ToString() + " files are transfered.\n" +
+                    waitWindow.setLabel("Please wait while " + remaining.ToString() + " files are transfered.\n" +
                        "Estimated Time Remaining: " + eta);
                 }
                 else
                 {
-                    waitWindow.setLabel("Please wait while " + tfi.ToString() + " files are transfered.");
+                    waitWindow.setLabel("Please wait while " + remaining.ToString() + " files are transfered.");
                 }
-                status_text.Content = tfi.ToString() + " transfers " + (transferStarted ? "remaining" : "waiting");
+                status_text.Content = remaining.ToString() + " transfers " + (transferStarted ? "remaining" : "waiting");
             }
         }
         private void location_click(object sender, RoutedEventArgs e)
@@ -145,7 +145,7 @@ namespace TorraNix.FilesChunks
                 Settings.write("writeLoc", destinationFolder);
             }
         }
-        private void upload_click(object sender, RoutedEventArgs e)
+        private void start_click(object sender, RoutedEventArgs e)
         {
             if (client != null && files != null && files.Count > 0)
             {

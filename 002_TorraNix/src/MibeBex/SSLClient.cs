@@ -184,8 +184,8 @@ namespace TorraNix.MibeBex
 
         void writeMessage(string message)
         {
-            byte[] messsage = Encoding.UTF8.GetBytes(message + "\n");
-            sslStream.Write(messsage);
+            byte[] bytes = Encoding.UTF8.GetBytes(message + "\n");
+            sslStream.Write(bytes);
             sslStream.Flush();
         }
 

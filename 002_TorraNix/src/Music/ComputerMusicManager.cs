@@ -100,20 +100,20 @@ public class ComputerMusicManager
     /// </summary>
     private Playlist FuzzyClean(Playlist playlist)
     {
-        Dictionary<string, List<(string key, int val)>> toReturn =
+        Dictionary<string, List<(string key, int val)>> spellings =
             new Dictionary<string, List<(string key, int val)>>();
         
         foreach (var key in playlist.artists)
         {
-            if (toReturn.ContainsKey(key.Key.ToLower()))
+            if (spellings.ContainsKey(key.Key.ToLower()))
             {
-                toReturn[key.Key.ToLower()].Add((key.Key, key.Value.GetSongsOrdered().Count));
+                spellings[key.Key.ToLower()].Add((key.Key, key.Value.GetSongsOrdered().Count));
             }
             else
             {
                 List<(string key, int val)> l = new List<(string key, int val)>();
                 l.Add((key.Key, key.Value.GetSongsOrdered().Count));
-                toReturn.Add(key.Key.ToLower(), l);
+                spellings.Add(key.Key.ToLower(), l);
             }
         }
 
@@ -123,7 +123,7 @@ public class ComputerMusicManager
         // The metadata object is shared with the source playlist, not copied.
         pl.metadata = playlist.metadata;
         
-        foreach (var key in toReturn)
+        foreach (var key in spellings)
         {
             _ = key.Key;
             var value = key.Value;

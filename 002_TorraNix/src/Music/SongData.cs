@@ -321,18 +321,18 @@ public class SongData : IComparable<SongData>
         buttons.Orientation = Orientation.Horizontal;
         buttons.HorizontalAlignment = HorizontalAlignment.Center;
 
-        var b3 = new Button();
-        b3.Style = main.FindResource("NoteButtonStyle") as Style;
-        b3.Click += PlaySong_Click;
-        AddButton = b3;
-        buttons.Children.Add(b3);
+        var playButton = new Button();
+        playButton.Style = main.FindResource("NoteButtonStyle") as Style;
+        playButton.Click += PlaySong_Click;
+        AddButton = playButton;
+        buttons.Children.Add(playButton);
 
-        var b = new Button();
-        b.Style = main.FindResource("PlusButtonStyle") as Style;
-        b.Click += AddSongToSelectedPlaylist_Click;
+        var addButton = new Button();
+        addButton.Style = main.FindResource("PlusButtonStyle") as Style;
+        addButton.Click += AddSongToSelectedPlaylist_Click;
         // AddButton ends up referring to the plus button, which the add handler restyles.
-        AddButton = b;
-        buttons.Children.Add(b);
+        AddButton = addButton;
+        buttons.Children.Add(addButton);
 
         Grid.SetColumn(buttons, 0);
         Parent.Children.Add(buttons);

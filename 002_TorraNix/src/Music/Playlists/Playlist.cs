@@ -440,12 +440,12 @@ namespace TorraNix.Music.Playlists
                 playlistNameText.Margin = new Thickness(0, 0, 15, 0);
                 row.Children.Add(playlistNameText);
 
-                Button closeB = new Button();
-                closeB.Style = pm.main.FindResource("PlusButtonStyle") as Style;
+                Button addAllB = new Button();
+                addAllB.Style = pm.main.FindResource("PlusButtonStyle") as Style;
                 // This header button adds every song. Its reference is kept in AddButton because
                 // the click handler restyles it and anchors the context menu to it.
-                closeB.Click += AddAllSongsToSelectedPlaylist_Click;
-                AddButton = closeB;
+                addAllB.Click += AddAllSongsToSelectedPlaylist_Click;
+                AddButton = addAllB;
                 row.Children.Add(AddButton);
 
                 TextBlock playlistValsText = new TextBlock();

@@ -43,16 +43,16 @@ namespace TorraNix.Music.Playlists {
 
 				//If the song data contains at least the minimum number of elements, parse it for valid song data
 				if (songData.Length >= 9) {
-					string uuid = songData[0];
+					string extension = songData[0];
 					// These parses throw on non-numeric text, and that aborts the whole load
 					// rather than skipping the song.
-					int version = int.Parse(songData[1]);
+					int bitRateKbps = int.Parse(songData[1]);
 					long fileSize = long.Parse(songData[2]);
 					string title = songData[3];
 					string artist = songData[4];
 					string genre = songData[5];
-					string artistTags = songData[6];
-					int bitrate = int.Parse(songData[7]);
+					string album = songData[6];
+					int albumOrder = int.Parse(songData[7]);
 					// The duration is added up as milliseconds; GetHeader turns the total into a
 					// TimeSpan with FromMilliseconds.
 					long duration = long.Parse(songData[8]);

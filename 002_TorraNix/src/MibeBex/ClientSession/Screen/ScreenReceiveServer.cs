@@ -74,8 +74,8 @@ namespace TorraNix.MibeBex.ClientSession.Screen
 
                 if (DEBUG_saveAllReceivedImages)
                 {
-                    saveScreenImage("image_" + i + ".png", image);
-                    ++i;
+                    saveScreenImage("image_" + savedImageCount + ".png", image);
+                    ++savedImageCount;
                 }
             }
             image.Freeze();
@@ -83,7 +83,7 @@ namespace TorraNix.MibeBex.ClientSession.Screen
         }
 
         private bool DEBUG_saveAllReceivedImages = false;
-        private int i = 0;
+        private int savedImageCount = 0;
 
         void saveScreenImage(string filePath, BitmapImage image)
         {

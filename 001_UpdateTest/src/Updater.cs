@@ -147,8 +147,6 @@ namespace UpdateTest {
                 ZipFile.ExtractToDirectory(GetZipVersion(), ".", true);
             }else {
                 System.Diagnostics.Trace.WriteLine("ZALTATRA: Extracting Zip From Updater");
-                string path = System.IO.Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName);
-                string zipfile = System.IO.Path.Combine(System.IO.Path.Combine(path, "Resources"), GetZipVersion());
                 byte[] bytes = GetBuiltInZip();
                 File.WriteAllBytes(GetZipVersion(), bytes);
                 ZipFile.ExtractToDirectory(GetZipVersion(), ".", true);

@@ -71,7 +71,7 @@ namespace TorraNix.Chunks
             // Height follows the control's aspect ratio at a fixed width of 320; a 400x500 control
             // gives 320x400. It applies only while no size has been set yet.
             double differenceScaleForHeight = renderTarget.ActualHeight / imageWidth;
-            int newWidth = (int)320;
+            int newWidth = 320;
             int newHeight = (int)(320 * differenceScaleForHeight);
 
             Point newSize = new Point(newWidth, newHeight);

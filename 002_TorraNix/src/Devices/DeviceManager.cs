@@ -259,7 +259,6 @@ namespace TorraNix.Devices
 
                 foreach (ManagementObject queryObj in volumes)
                 {
-                    String UID = (String)queryObj["UniqueId"];
                     int letter;
                     if (queryObj["DriveLetter"] != null)
                     {

@@ -125,7 +125,6 @@ public class ComputerMusicManager
         
         foreach (var key in spellings)
         {
-            _ = key.Key;
             var value = key.Value;
             if (value.Count > 1)
             {

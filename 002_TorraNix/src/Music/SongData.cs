@@ -100,8 +100,7 @@ public class SongData : IComparable<SongData>
             try
             {
                 var memoryStream = new MemoryStream(file.Tag.Pictures[0].Data.Data);
-                var result = util.GetImageStream(Image.FromStream(memoryStream));
-                return result;
+                return util.GetImageStream(Image.FromStream(memoryStream));
             }
             catch
             {

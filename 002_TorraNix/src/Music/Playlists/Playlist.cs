@@ -388,14 +388,14 @@ namespace TorraNix.Music.Playlists
             titleB.Children.Add(left);
 
             TextBlock playlistArtistText = new TextBlock();
-            playlistArtistText.Text = $"Playlist";
+            playlistArtistText.Text = "Playlist";
             playlistArtistText.Style = pm.main.FindResource("TextBlockH4Left") as Style;
             left.Children.Add(playlistArtistText);
 
             if (edit)
             {
                 TextBlock playlistNameText = new TextBlock();
-                playlistNameText.Text = $"{name}";
+                playlistNameText.Text = name;
                 playlistNameText.Style = pm.main.FindResource("TextBlockH1Left") as Style;
                 playlistNameText.Margin = new Thickness(0, 0, 0, 10);
                 left.Children.Add(playlistNameText);
@@ -435,7 +435,7 @@ namespace TorraNix.Music.Playlists
                 left.Children.Add(row);
 
                 TextBlock playlistNameText = new TextBlock();
-                playlistNameText.Text = $"All Music";
+                playlistNameText.Text = "All Music";
                 playlistNameText.Style = pm.main.FindResource("TextBlockH1Left") as Style;
                 playlistNameText.Margin = new Thickness(0, 0, 15, 0);
                 row.Children.Add(playlistNameText);

@@ -270,7 +270,7 @@ namespace TorraNix.Music.Playlists {
 			//The textBlock for the song count
 			TextBlock songsText = new TextBlock();
 			songsText.Margin = new Thickness(10, 0, 10, 0);
-			songsText.Text = $"{songCount.ToString()}";
+			songsText.Text = songCount.ToString();
 			songsText.Style = pm.main.FindResource("TextBlockH3Left") as Style;
 			Grid.SetColumn(songsText, 1);
 			grid.Children.Add(songsText);

@@ -76,9 +76,7 @@ namespace TorraNix.MibeBex.ClientSession.Screen
                     {
                         byte[] data = new byte[size];
                         Buffer.BlockCopy(buffer, 0, data, 0, size);
-                        onReceive?.Invoke(
-                            buffer.Take(size).ToArray()
-                        );
+                        onReceive?.Invoke(data);
                     }
                     Thread.Sleep(1);
                 }

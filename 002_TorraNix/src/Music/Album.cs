@@ -122,7 +122,7 @@ namespace TorraNix.Music
             int lim = 25;
             if (title.Length > lim)
             {
-                titleBlock.Text = title.Substring(0, 25) + "...";
+                titleBlock.Text = title.Substring(0, lim) + "...";
             }
             else
             {

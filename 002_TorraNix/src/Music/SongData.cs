@@ -416,8 +416,7 @@ public class SongData : IComparable<SongData>
     }
 }
 
-public class
-    AlbumOrderSongDataSorter : IComparer<SongData>
+public class AlbumOrderSongDataSorter : IComparer<SongData>
 {
     public int Compare(SongData x, SongData y)
     {

@@ -184,12 +184,12 @@ namespace TorraNix.MibeBex.ClientSession
             }
         }
 
-        public void cd(string file)
+        public void cd(string directory)
         {
 
             if (isDoneLoading && !isTransferring)
             {
-                currentDirectory = file;
+                currentDirectory = directory;
                 currentDirectoryFiles.Clear();
                 callback?.LoadStart();
                 updateFileInfos();
@@ -331,10 +331,10 @@ namespace TorraNix.MibeBex.ClientSession
             }
         }
 
-        public bool write(string rPath, string destinationMask, byte[] data)
+        public bool write(string relativeStart, string destinationFolder, byte[] data)
         {
-            string writePath = destinationMask + "\\" + relativePath(rPath);
-            string baseFull = System.IO.Path.GetFullPath(destinationMask + "\\");
+            string writePath = destinationFolder + "\\" + relativePath(relativeStart);
+            string baseFull = System.IO.Path.GetFullPath(destinationFolder + "\\");
             if (!baseFull.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()))
                 baseFull += System.IO.Path.DirectorySeparatorChar;
             string writeFull = System.IO.Path.GetFullPath(writePath);
